@@ -1,0 +1,37 @@
+using System;
+using Enterprise.Common.Mailing;
+using InterceptorContext;
+using Transport.Interfaces;
+
+namespace Transport.Antispam
+{
+  public abstract class AntispamMessageBase : TransportMessage, IAntispamTransportMessage
+  {
+    protected AntispamMessageBase(IMailItem mailItem, string serverName, bool isMessageFromQuarantine) : base(mailItem, serverName)
+    {
+      IsMessageFromQuarantine = isMessageFromQuarantine;
+    }
+
+    /// <summary>
+    /// Set only at construction.
+    /// </summary>
+    public bool IsMessageFromQuarantine { get; private set; }
+
+    #region IAntispamTransportMessage Members
+
+    public abstract bool IsTrustedConnector { get; }
+
+    public abstract AntispamMessageAttachment[] Attachments { get; }
+
+    public abstract Guid[] ObjectStoredMailBodyIds { get; }
+
+    public abstract string SessionHelloDomain { get; }
+
+    public abstract string SessionClientAddress { get; }
+
+    /// <summary>Gets or sets accepted email domains for a given transport server</summary>
+    public string AcceptedDomains { get; set; }
+
+    #endregion
+  }
+}
