@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Enterprise.Common.Mailing;
 using InterceptorContext;
 using Transport.Interfaces;
@@ -33,5 +34,11 @@ namespace Transport.Antispam
     public string AcceptedDomains { get; set; }
 
     #endregion
+
+    /// <summary>Joins the server's accepted domains into <see cref="AcceptedDomains"/>.</summary>
+    protected void SetAcceptedDomains(IEnumerable<string> acceptedDomains)
+    {
+      AcceptedDomains = string.Join(";", acceptedDomains);
+    }
   }
 }

@@ -1,11 +1,9 @@
 using System;
 using Enterprise.Common.LiteContainer;
 using Enterprise.ObjectStore.EnterpriseStore.Containers.EventsContainers;
-using Enterprise.Logging.Container;
 using Enterprise.Common.LiteContainer.EagerInitialization;
 using InterceptorContext.Containers;
 using InterceptorContext;
-using Common.Containers;
 using InterceptorContext.Controllers;
 using Common.PerformanceCounters;
 using Common.Configuration;

@@ -2,7 +2,6 @@ using System;
 using Enterprise.Common.LiteContainer;
 using Enterprise.Common;
 using Enterprise.ObjectStore.EnterpriseStore.Containers.EventsContainers;
-using Enterprise.Logging.Container;
 using Enterprise.Common.LiteContainer.EagerInitialization;
 using Microsoft.Exchange.Data.Transport.Smtp;
 using InterceptorContext.Containers;	
