@@ -36,6 +36,8 @@ namespace Transport
             using (var outputWriter = new StreamWriter(new NotDisposableStream(mimeWithChangedSubject),
                 ExtendedAscii))
             {
+                // MIME header lines end in CRLF whatever the platform's line ending.
+                outputWriter.NewLine = "\r\n";
                 State state = State.SearchingForSubject;
                 using (var reader = new StreamReader(new NotDisposableStream(sourceStream), ExtendedAscii))
                 {
