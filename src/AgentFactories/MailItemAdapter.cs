@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -99,7 +100,7 @@ namespace Transport.AgentFactories
         private static bool IsAttachment(MimePart part)
         {
             var disposition = part.Headers.FindFirst("Content-Disposition");
-            return disposition != null && disposition.Value.TrimStart().StartsWith("attachment", System.StringComparison.OrdinalIgnoreCase);
+            return disposition != null && disposition.Value.TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

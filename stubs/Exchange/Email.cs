@@ -31,7 +31,7 @@ namespace Microsoft.Exchange.Data.Transport.Email
             get
             {
                 MailboxAddress from = _item.Mime.From.Mailboxes.FirstOrDefault();
-                return from == null ? null : new EmailRecipient(from.Address, from.Name);
+                return from == null ? null : new EmailRecipient(from.Address);
             }
         }
 
@@ -77,14 +77,12 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
     public class EmailRecipient
     {
-        internal EmailRecipient(string smtpAddress, string displayName)
+        internal EmailRecipient(string smtpAddress)
         {
             SmtpAddress = smtpAddress;
-            DisplayName = displayName;
         }
 
         public string SmtpAddress { get; }
-        public string DisplayName { get; }
     }
 
     public enum BodyFormat
@@ -121,18 +119,14 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
     public class Attachment
     {
-        private readonly Multipart _parent;
-
-        internal Attachment(MimeKit.MimePart part, Multipart parent)
+        internal Attachment(MimeKit.MimePart part)
         {
             Part = part;
-            _parent = parent;
         }
 
         internal MimeKit.MimePart Part { get; }
         public string FileName => Part.FileName ?? string.Empty;
         public string ContentType => Part.ContentType.MimeType.ToLowerInvariant();
-        public MimePart MimePart => new MimePart(null, Part, _parent);
 
         public Stream GetContentReadStream()
         {
@@ -159,8 +153,6 @@ namespace Microsoft.Exchange.Data.Transport.Email
             _item = item;
         }
 
-        public int Count => this.Count();
-
         public Attachment Add(string fileName)
         {
             var part = new MimeKit.MimePart("application", "octet-stream")
@@ -178,7 +170,7 @@ namespace Microsoft.Exchange.Data.Transport.Email
             }
 
             mixed.Add(part);
-            return new Attachment(part, mixed);
+            return new Attachment(part);
         }
 
         public bool Remove(Attachment attachment)
@@ -205,7 +197,7 @@ namespace Microsoft.Exchange.Data.Transport.Email
         {
             return EmailMessage.Parts(_item.Mime)
                 .Where(p => p.Key is MimeKit.MimePart part && (part.IsAttachment || part.FileName != null))
-                .Select(p => new Attachment((MimeKit.MimePart)p.Key, p.Value))
+                .Select(p => new Attachment((MimeKit.MimePart)p.Key))
                 .ToList()
                 .GetEnumerator();
         }
