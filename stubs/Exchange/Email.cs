@@ -37,7 +37,11 @@ namespace Microsoft.Exchange.Data.Transport.Email
 
         public string Subject
         {
-            get { return Find(HeaderId.Subject) == null ? string.Empty : Mime.Header.Decode(Find(HeaderId.Subject)); }
+            get
+            {
+                MimeKit.Header subject = Find(HeaderId.Subject);
+                return subject == null ? string.Empty : Mime.Header.Decode(subject);
+            }
             set { _item.Mime.Subject = value; }
         }
 
