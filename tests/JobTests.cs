@@ -99,6 +99,7 @@ namespace Transport.Tests
             Assert.Null(source.DeferredFor);
             Assert.False(source.Deleted);
             Assert.Equal("[Spam] win", rescanned.Message.Subject);
+            Assert.False(Categorize(factory, rescanned).Deleted);
 
             var unknown = Pickup("X-RENVILIA-QuarantineId: " + Guid.NewGuid() + "\r\nSubject: win\r\n\r\n" + Gtube);
             source = Submit(factory, unknown);

@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Common.Emailing;
 using Enterprise.ObjectStore;
 using InterceptorContext;
 using InterceptorContext.ContentReputation;
@@ -23,6 +24,7 @@ namespace ScanningService
         private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         private const string Gtube = "XJS*C4JDBQADN1.NSBN3*2IDNEN*GTUBE-STANDARD-ANTI-UBE-TEST-EMAIL*C.34X";
         private const uint EngineVersion = 1;
+        private const string InboundComplete = "X-RENVILIA-Antispam-Inbound-Complete";
 
         private readonly TcpListener _listener;
         private readonly string _folder;
@@ -165,9 +167,14 @@ namespace ScanningService
             var bodies = properties.ObjectStoredMailBodyIds ?? new Guid[0];
             var action = FilterAction.Accept;
             string verdict;
+            var inbound = properties.InterceptorType != InterceptorType.Routing || properties.IsMessageFromQuarantine;
             if (properties.IsTrustedConnector)
             {
                 verdict = "trusted connector";
+            }
+            else if (!inbound && HeaderList.Load(new MemoryStream(Encoding.Latin1.GetBytes(Read(id)))).Contains(InboundComplete))
+            {
+                verdict = "inbound scan complete, not scanned";
             }
             else if (!(bodies.Length == 0 ? new[] { id } : bodies).Any(body => Read(body).Contains(Gtube)))
             {
@@ -186,6 +193,11 @@ namespace ScanningService
                 File.WriteAllText(file, "X-RENVILIA-QuarantineId: " + id + "\r\n" + Read(id), Encoding.Latin1);
                 action = FilterAction.Block;
                 verdict = "quarantined as " + id + " -> " + file;
+            }
+
+            if (inbound && !properties.IsTrustedConnector && action == FilterAction.Accept)
+            {
+                properties.AddHeaders(new MessageHeader { Name = InboundComplete, Value = "true" });
             }
 
             Console.WriteLine("antispam " + id + ": " + action + ", " + verdict);
