@@ -22,17 +22,33 @@ namespace Transport
         public AntispamStoredMessageContent(IMailItem mailItem, IObjectStore objectStore)
             : base(mailItem, objectStore)
         {
-            // Bodies are copied before attachments. If copying attachments throws, the body copies
-            // and the base copy are not disposed by this constructor.
-            InitializeObjectStoredMailBodies(mailItem, objectStore);
-            InitializeObjectStoredAttachments(mailItem, objectStore);
+            // Bodies are copied before attachments. If copying throws, the copies already made are
+            // disposed.
+            try
+            {
+                InitializeObjectStoredMailBodies(mailItem, objectStore);
+                InitializeObjectStoredAttachments(mailItem, objectStore);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public AntispamStoredMessageContent(IMailItem mailItem, IObjectStore objectStore, byte[] content)
             : base(mailItem, objectStore, content)
         {
-            InitializeObjectStoredMailBodies(mailItem, objectStore);
-            InitializeObjectStoredAttachments(mailItem, objectStore);
+            try
+            {
+                InitializeObjectStoredMailBodies(mailItem, objectStore);
+                InitializeObjectStoredAttachments(mailItem, objectStore);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public override void Dispose()
@@ -40,8 +56,8 @@ namespace Transport
             // In this class the base copy is released first. This is the reverse of the order used
             // in the antivirus class.
             base.Dispose();
-            _objectStoredMailBodies.Dispose();
-            _objectStoredAttachments.Dispose();
+            _objectStoredMailBodies?.Dispose();
+            _objectStoredAttachments?.Dispose();
         }
 
         public AntispamMessageAttachment[] Attachments

@@ -22,7 +22,15 @@ namespace Transport
         public AntivirusStoredMessageContent(IMailItem mailItem, IObjectStore objectStore)
             : base(mailItem, objectStore)
         {
-            InitializeObjectStoredMailBodies(mailItem, objectStore);
+            try
+            {
+                InitializeObjectStoredMailBodies(mailItem, objectStore);
+            }
+            catch
+            {
+                base.Dispose();
+                throw;
+            }
         }
 
         public BodyPart[] BodyParts

@@ -32,73 +32,81 @@ namespace Transport
             Stream mimeWithChangedSubject = _createOutputStream();
             // Wrapping the output in NotDisposableStream keeps it open after the writer is
             // disposed, so it can be rewound and returned. The source is wrapped in the same way
-            // so that the caller keeps ownership of it.
-            using (var outputWriter = new StreamWriter(new NotDisposableStream(mimeWithChangedSubject),
-                ExtendedAscii))
+            // so that the caller keeps ownership of it. If writing throws, the output is disposed.
+            try
             {
-                // MIME header lines end in CRLF whatever the platform's line ending.
-                outputWriter.NewLine = "\r\n";
-                State state = State.SearchingForSubject;
-                using (var reader = new StreamReader(new NotDisposableStream(sourceStream), ExtendedAscii))
+                using (var outputWriter = new StreamWriter(new NotDisposableStream(mimeWithChangedSubject),
+                    ExtendedAscii))
                 {
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
+                    // MIME header lines end in CRLF whatever the platform's line ending.
+                    outputWriter.NewLine = "\r\n";
+                    State state = State.SearchingForSubject;
+                    using (var reader = new StreamReader(new NotDisposableStream(sourceStream), ExtendedAscii))
                     {
-                        switch (state)
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
                         {
-                            case State.SearchingForSubject:
-                                // If the blank line that ends the headers is reached while no
-                                // subject has been found, a new Subject line is inserted before
-                                // it.
-                                if (line.Length == 0)
-                                {
-                                    WriteNewSubject(outputWriter, newSubject);
-                                }
-                                else if (line.StartsWith(SubjectLineStart, StringComparison.InvariantCultureIgnoreCase))
-                                {
-                                    // The original Subject line is dropped, and so are its folded
-                                    // continuation lines in the next state.
-                                    state = State.SkippingSubject;
-                                    break;
-                                }
+                            switch (state)
+                            {
+                                case State.SearchingForSubject:
+                                    // If the blank line that ends the headers is reached while no
+                                    // subject has been found, a new Subject line is inserted before
+                                    // it.
+                                    if (line.Length == 0)
+                                    {
+                                        WriteNewSubject(outputWriter, newSubject);
+                                    }
+                                    else if (line.StartsWith(SubjectLineStart, StringComparison.InvariantCultureIgnoreCase))
+                                    {
+                                        // The original Subject line is dropped, and so are its folded
+                                        // continuation lines in the next state.
+                                        state = State.SkippingSubject;
+                                        break;
+                                    }
 
-                                outputWriter.WriteLine(line);
-                                break;
-                            case State.SkippingSubject:
-                                // The first line that is not a continuation ends the old subject.
-                                // The new subject is written just before that line.
-                                if (!StartsWithWhitespace(line))
-                                {
-                                    WriteNewSubject(outputWriter, newSubject);
                                     outputWriter.WriteLine(line);
-                                    state = State.DumpingTheRestHeaders;
-                                }
+                                    break;
+                                case State.SkippingSubject:
+                                    // The first line that is not a continuation ends the old subject.
+                                    // The new subject is written just before that line.
+                                    if (!StartsWithWhitespace(line))
+                                    {
+                                        WriteNewSubject(outputWriter, newSubject);
+                                        outputWriter.WriteLine(line);
+                                        state = State.DumpingTheRestHeaders;
+                                    }
+                                    break;
+                                case State.DumpingTheRestHeaders:
+                                    outputWriter.WriteLine(line);
+                                    break;
+                                default:
+                                    throw new InvalidEnumValueException(state);
+                            }
+
+                            // After the blank line the reader's remaining buffered content is copied
+                            // in blocks, so line endings in the body are preserved.
+                            if (line.Length == 0)
+                            {
+                                // we are done with headers, end of headers is blank line
+                                // rest of mime message is "as it was"
                                 break;
-                            case State.DumpingTheRestHeaders:
-                                outputWriter.WriteLine(line);
-                                break;
-                            default:
-                                throw new InvalidEnumValueException(state);
+                            }
                         }
 
-                        // After the blank line the reader's remaining buffered content is copied
-                        // in blocks, so line endings in the body are preserved.
-                        if (line.Length == 0)
+                        const int blockCharCount = 1024;
+                        var buffer = new char[blockCharCount];
+                        int charRead;
+                        while ((charRead = reader.ReadBlock(buffer, 0, blockCharCount)) > 0)
                         {
-                            // we are done with headers, end of headers is blank line
-                            // rest of mime message is "as it was"
-                            break;
+                            outputWriter.Write(buffer, 0, charRead);
                         }
-                    }
-
-                    const int blockCharCount = 1024;
-                    var buffer = new char[blockCharCount];
-                    int charRead;
-                    while ((charRead = reader.ReadBlock(buffer, 0, blockCharCount)) > 0)
-                    {
-                        outputWriter.Write(buffer, 0, charRead);
                     }
                 }
+            }
+            catch
+            {
+                mimeWithChangedSubject.Dispose();
+                throw;
             }
 
             // Rewinds or otherwise prepares the output for the caller. The writer has already been

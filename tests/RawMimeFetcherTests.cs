@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Enterprise.Common.Logging;
 using Enterprise.ObjectStore;
@@ -42,10 +43,12 @@ namespace Transport.Tests
             }
         }
 
-        [Fact]
-        public void StoresReceivedBytesNotCurrentMime()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(1000)]
+        public void StoresReceivedBytesNotCurrentMime(int bodies)
         {
-            const string received = "From:  a@b.c\r\nSubject:   s\r\n\r\n" + Body;
+            string received = "From:  a@b.c\r\nSubject:   s\r\n\r\n" + string.Concat(Enumerable.Repeat(Body, bodies));
             MailItem item = Mail.Item(received);
             using (Stream write = item.GetMimeWriteStream())
             {

@@ -124,8 +124,8 @@ namespace Transport.Antispam.Smtp
       }
 
       work.Seek(0, SeekOrigin.Begin);
-      // Read may return fewer bytes than asked; the return value is not checked.
-      work.Read(rawMime, rawMimeStart, rawMimeLength);
+      // A stream that ends before rawMimeLength bytes throws, and extraction fails.
+      work.ReadExactly(rawMime, rawMimeStart, rawMimeLength);
 
       return true;
     }
