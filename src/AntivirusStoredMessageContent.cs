@@ -102,7 +102,7 @@ namespace Transport
             return objectStore.CreateObject()
                 .InitializeWith(storeObject =>
                 {
-                    stream.CarryAll(storeObject.Stream);
+                    stream.CopyTo(storeObject.Stream);
                     storeObject.Stream.SetStreamToProcessingSuitableState();
                 });
         }

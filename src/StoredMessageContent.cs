@@ -26,7 +26,7 @@ namespace Transport
                 {
                     using (Stream messageStream = _mailItem.GetMimeReadStream())
                     {
-                        messageStream.CarryAll(storeObject.Stream);
+                        messageStream.CopyTo(storeObject.Stream);
                     }
                     storeObject.Stream.SetStreamToProcessingSuitableState();
                     // Size is set from the mail item's reported MIME length, not from the number
@@ -47,7 +47,7 @@ namespace Transport
                 {
                     using (var messageStream = new MemoryStream(content))
                     {
-                        messageStream.CarryAll(storeObject.Stream);
+                        messageStream.CopyTo(storeObject.Stream);
                     }
                     storeObject.Stream.SetStreamToProcessingSuitableState();
                     Size = content.Length;

@@ -81,7 +81,7 @@ namespace Transport.AgentFactories
         {
             using (var mimeWriteStream = _mailItem.GetMimeWriteStream())
             {
-                content.CarryAll(mimeWriteStream);
+                content.CopyTo(mimeWriteStream);
             }
         }
 

@@ -47,7 +47,7 @@ namespace Transport.Antivirus
           openedObject.Stream.SetLength(0);
 
           // write content of the rewritedStream into openedObject.Stream
-          rewritedStream.CarryAll(openedObject.Stream);
+          rewritedStream.CopyTo(openedObject.Stream);
         }
       }
 

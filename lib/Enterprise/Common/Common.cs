@@ -8,11 +8,6 @@ namespace Enterprise.Common
 {
     public static class StreamExtensions
     {
-        public static void CarryAll(this Stream source, Stream target)
-        {
-            source.CopyTo(target);
-        }
-
         public static void SetStreamToProcessingSuitableState(this Stream stream)
         {
             stream.Flush();
