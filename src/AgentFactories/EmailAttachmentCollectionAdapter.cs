@@ -51,7 +51,7 @@ namespace Transport.AgentFactories
         }
         public IEnumerator<IEmailAttachment> GetEnumerator()
         {
-             return _attachmentCollection.Select(attachment => new EmailAttachmentAdapter(attachment)).Cast<IEmailAttachment>().GetEnumerator();
+             return _attachmentCollection.Select(attachment => new EmailAttachmentAdapter(attachment)).GetEnumerator();
         }
         IEnumerator IEnumerable.GetEnumerator()
         {

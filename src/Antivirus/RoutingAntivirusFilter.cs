@@ -131,8 +131,7 @@ namespace Transport.Antivirus
       {
         // The wrapper rewrites the subject in the MIME when Update is called, then updates the
         // wrapped content.
-        IAntivirusStoredMessageContent result = new SubjectRewritingStoredMessageContent(_objectStore, content, newSubject);
-        return result;
+        return new SubjectRewritingStoredMessageContent(_objectStore, content, newSubject);
       }
 
       return content;
