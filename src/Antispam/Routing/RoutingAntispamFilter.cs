@@ -164,11 +164,11 @@ namespace Transport.Antispam.Routing
                 content);
         }
 
-        private static bool TryGetMessageQuarantineId(IEmailMessage mailItem, out Guid quarantineId)
+        private static bool TryGetMessageQuarantineId(IEmailMessage message, out Guid quarantineId)
         {
             quarantineId = Guid.Empty;
 
-            var lastHeaderValue = mailItem.Headers
+            var lastHeaderValue = message.Headers
                 .Where(header => header.Name.Equals("X-RENVILIA-QuarantineId"))
                 .Select(header => header.Value)
                 .LastOrDefault();

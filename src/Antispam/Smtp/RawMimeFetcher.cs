@@ -143,13 +143,13 @@ namespace Transport.Antispam.Smtp
 
     public static object GetFieldByName(object obj, string name)
     {
-      var property = obj.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-      if (property == null)
+      var field = obj.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+      if (field == null)
       {
         throw new ArgumentOutOfRangeException(nameof(name), $"Field {name} was not found in Type {obj.GetType().FullName}");
       }
 
-      return property.GetValue(obj);
+      return field.GetValue(obj);
     }
 
     private static bool TryExtractWorkStream([NullIsOk] Stream rawStream, IComponentLogger logger, int recursionLevel, [NullIsOk] out Stream extractedWorkStream)
