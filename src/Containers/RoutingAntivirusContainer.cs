@@ -20,7 +20,7 @@ namespace Transport.Containers
 	/// </summary>
 	public sealed class RoutingAntivirusContainer : InterceptorContainerBase<IAntivirusTransportProcessor>
 	{
-		#region [.fiedls.]
+		#region Fields
 
 		private readonly Func<string> _vendorName;
 		private readonly Func<IStoredMessageContentFactory> _contentProviderFactory;

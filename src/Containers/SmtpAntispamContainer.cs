@@ -15,7 +15,7 @@ namespace Transport.Containers
 	/// </summary>
 	public sealed class SmtpAntispamContainer : AntispamInterceptorContainerBase
 	{
-		#region [.fiedls.]
+		#region Fields
 
 		private const string ComponentId = "AntispamTransportAgent";
 		private readonly Func<IStoredMultipartMessageContentFactory> _contentProviderFactory;
