@@ -13,10 +13,10 @@ using Transport.AgentFactories;
 namespace Transport.Tests
 {
     /// <summary>
-    /// One test a job: each starts from a factory the host loads, against the scanning service
+    /// Each test starts from a factory the host loads, against the scanning service
     /// stand-in, which every test starts on its own port and store folder.
     /// </summary>
-    public sealed class JobTests : IDisposable
+    public sealed class AgentTests : IDisposable
     {
         private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         private const string Gtube = "XJS*C4JDBQADN1.NSBN3*2IDNEN*GTUBE-STANDARD-ANTI-UBE-TEST-EMAIL*C.34X";
@@ -27,7 +27,7 @@ namespace Transport.Tests
         private readonly TextWriter _error = Console.Error;
         private readonly ScanningServer _service;
 
-        public JobTests()
+        public AgentTests()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
